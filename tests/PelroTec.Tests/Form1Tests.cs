@@ -1,7 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using Xunit;
 namespace PelroTec.Tests
 {
@@ -15,6 +20,47 @@ namespace PelroTec.Tests
 			Environment.CurrentDirectory=dir;
 		}
 
+		private static string Xml(string first,string name,string version)
+		{
+			return "<Updata><uri>"+first+"</uri><name>"+name+"</name><version>"+version+"</version></Updata>";
+		}
+
+		private string VersionFile(string name,string version)
+		{
+			string path=Path.Combine(dir,"server.xml");
+			File.WriteAllText(path,Xml("x",name,version));
+			return path;
+		}
+
+		// Serves body once on a free loopback port after delay milliseconds.
+		private static string Serve(int delay,byte[] body)
+		{
+			TcpListener probe=new TcpListener(IPAddress.Loopback,0);
+			probe.Start();
+			string url="http://localhost:"+((IPEndPoint)probe.LocalEndpoint).Port+"/";
+			probe.Stop();
+			HttpListener listener=new HttpListener();
+			listener.Prefixes.Add(url);
+			listener.Start();
+			Thread thread=new Thread(()=>
+			{
+				HttpListenerContext context=listener.GetContext();
+				Thread.Sleep(delay);
+				context.Response.ContentLength64=body.Length;
+				context.Response.OutputStream.Write(body,0,body.Length);
+				context.Response.Close();
+				listener.Stop();
+			});
+			thread.IsBackground=true;
+			thread.Start();
+			return url;
+		}
+
+		private static T Find<T>(Form form,string name) where T:Control
+		{
+			return (T)form.Controls.Find(name,true)[0];
+		}
+
 		private static void WaitFor(Func<bool> done)
 		{
 			Stopwatch watch=Stopwatch.StartNew();
@@ -25,22 +71,114 @@ namespace PelroTec.Tests
 			Assert.True(done());
 		}
 
-		private static Label Find(Form form,string name)
+		// The worker sets the text before it lays the label out: let it finish before the form goes.
+		private static void WaitForUpToDate(Form1 form)
 		{
-			return (Label)form.Controls.Find(name,true)[0];
+			WaitFor(()=>Find<Label>(form,"shuoming_lab").Text.Trim()=="软件已是最新版，无需升级！");
+			Stopwatch watch=Stopwatch.StartNew();
+			while(watch.ElapsedMilliseconds<500)
+			{
+				Application.DoEvents();
+			}
+		}
+
+		private static Form1 ShowChecking(string versionAddress)
+		{
+			File.WriteAllText("Updata.xml",Xml(versionAddress,"MainApp","1.0.0"));
+			Form1 form=new Form1();
+			form.Show();
+			return form;
 		}
 
 		[Fact]
 		public void StartReadsUpdataXmlAndSaysUpToDate()
 		{
-			string server=Path.Combine(dir,"server.xml");
-			File.WriteAllText(server,"<Updata><uri>x</uri><name>MainApp</name><version>1.0.0</version></Updata>");
-			File.WriteAllText("Updata.xml","<Updata><uri>"+server+"</uri><name>MainApp</name><version>1.0.0</version></Updata>");
+			using(Form1 form=ShowChecking(VersionFile("MainApp","1.0.0")))
+			{
+				WaitForUpToDate(form);
+				Assert.Equal("在线更新",form.Text);
+			}
+		}
+
+		[Fact]
+		public void DownloadFileSavesTheBytesWithProgress()
+		{
+			byte[] data=new byte[5000];
+			new Random(1).NextBytes(data);
+			string file=Path.Combine(dir,"MainApp");
+			System.Windows.Forms.Timer closer=new System.Windows.Forms.Timer();
+			closer.Interval=100;
+			closer.Tick+=(sender,e)=>
+			{
+				if(Application.OpenForms.Count>0)
+				{
+					closer.Stop();
+					Application.OpenForms[Application.OpenForms.Count-1].Close();
+				}
+			};
 			using(Form1 form=new Form1())
 			{
-				form.Show();
-				WaitFor(()=>Find(form,"shuoming_lab").Text.Trim()=="软件已是最新版，无需升级！");
-				Assert.Equal("在线更新",form.Text);
+				ProgressBar bar=Find<ProgressBar>(form,"jindu_pb");
+				Label label=Find<Label>(form,"shuoming_lab");
+				closer.Start();
+				form.DownloadFile(Serve(0,data),file,bar,label);
+				Assert.Equal(data,File.ReadAllBytes(file));
+				Assert.Equal(data.Length,bar.Value);
+				Assert.Equal("当前更新进度：100%",label.Text);
+			}
+		}
+
+		[Fact]
+		public void KillEndsTheMainProgramAndTheNewVersionIsRecorded()
+		{
+			string name="pelro"+Environment.TickCount%100000;
+			File.Copy("/bin/sleep",Path.Combine(dir,name));
+			Process main=Process.Start(Path.Combine(dir,name),"30");
+			File.WriteAllText("Updata.xml",Xml("a","MainApp","1.0.0"));
+			using(Form1 form=new Form1())
+			{
+				form.filename=name;
+				form.version="1.0.1";
+				form.Kill();
+				Assert.True(main.WaitForExit(5000));
+				form.GengXinBanBenHao();
+			}
+			XmlDocument doc=new XmlDocument();
+			doc.Load("Updata.xml");
+			Assert.Equal(Xml("a","MainApp","1.0.1"),doc.DocumentElement.OuterXml);
+		}
+
+		[Fact]
+		public void TimeLabelMovesWhileTheServerHoldsItsAnswer()
+		{
+			string url=Serve(2200,Encoding.UTF8.GetBytes(Xml("x","MainApp","1.0.0")));
+			using(Form1 form=ShowChecking(url))
+			{
+				WaitFor(()=>Find<Label>(form,"time_lab").Text!="00:00:00");
+				WaitForUpToDate(form);
+			}
+		}
+
+		[Fact]
+		public void CloseButtonClosesTheWindow()
+		{
+			Form1 form=ShowChecking(VersionFile("MainApp","1.0.0"));
+			WaitForUpToDate(form);
+			Find<Button>(form,"guanbi_btn").PerformClick();
+			Assert.True(form.IsDisposed);
+		}
+
+		[Fact]
+		public void GetUriVersionRejectsBadFileNames()
+		{
+			using(Form1 form=new Form1())
+			{
+				form.xmluri=VersionFile("../MainApp","1.0.1");
+				Assert.Throws<InvalidDataException>(()=>form.GetUriVersion());
+				VersionFile("","1.0.1");
+				Assert.Throws<InvalidDataException>(()=>form.GetUriVersion());
+				VersionFile("MainApp","1.0.1");
+				Assert.Equal("101",form.GetUriVersion());
 			}
 		}
 	}
