@@ -76,10 +76,7 @@ namespace PelroTec.Tests
 		{
 			WaitFor(()=>Find<Label>(form,"shuoming_lab").Text.Trim()=="软件已是最新版，无需升级！");
 			Stopwatch watch=Stopwatch.StartNew();
-			while(watch.ElapsedMilliseconds<500)
-			{
-				Application.DoEvents();
-			}
+			WaitFor(()=>watch.ElapsedMilliseconds>=500);
 		}
 
 		private static Form1 ShowChecking(string versionAddress)
@@ -132,8 +129,9 @@ namespace PelroTec.Tests
 		public void KillEndsTheMainProgramAndTheNewVersionIsRecorded()
 		{
 			string name="pelro"+Environment.TickCount%100000;
-			File.Copy("/bin/sleep",Path.Combine(dir,name));
-			Process main=Process.Start(Path.Combine(dir,name),"30");
+			string path=Path.Combine(dir,name);
+			File.Copy("/bin/sleep",path);
+			Process main=Process.Start(path,"30");
 			File.WriteAllText("Updata.xml",Xml("a","MainApp","1.0.0"));
 			using(Form1 form=new Form1())
 			{
