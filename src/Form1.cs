@@ -160,7 +160,7 @@ namespace PelroTec
 			xmldoc.Load("Updata.xml");
 			xmluri=xmldoc.DocumentElement.ChildNodes[0].InnerText;
 			xmlfame=xmldoc.DocumentElement.ChildNodes[1].InnerText;
-			oldversion=xmldoc.DocumentElement.ChildNodes[2].InnerText.Replace(".","");
+			oldversion=xmldoc.DocumentElement.ChildNodes[2].InnerText;
 			
 			Control .CheckForIllegalCrossThreadCalls=false;
 			System.Threading.ThreadStart tsData =new System.Threading.ThreadStart(this.UpData);
@@ -172,39 +172,51 @@ namespace PelroTec
 			try
 			{
 				 oldtime=System.DateTime.Now;
-				 timer1.Enabled=true;
-                 timer1.Start();
-				shuoming_lab.Text="正在获取更新信息...";
+				 OnFormThread(delegate{timer1.Enabled=true;});
+                 OnFormThread(timer1.Start);
+				OnFormThread(delegate{shuoming_lab.Text="正在获取更新信息...";});
 					string vcVersion=GetUriVersion();
-					if(int.Parse(vcVersion)>int.Parse(oldversion))
+					if(new Version(vcVersion)>new Version(oldversion))
 					{
-						shuoming_lab.Text="正在下载升级文件，请等待...";
-						jindu_pb.Visible=true;
-						DownloadFile(uri,filename,jindu_pb,shuoming_lab);
+						OnFormThread(delegate{shuoming_lab.Text="正在下载升级文件，请等待...";});
+						OnFormThread(delegate{jindu_pb.Visible=true;});
+						DownloadFile(uri,Application.StartupPath+"\\"+filename,jindu_pb,shuoming_lab);
 					
-						shuoming_lab.Text="即将关闭主程序...";
+						OnFormThread(delegate{shuoming_lab.Text="即将关闭主程序...";});
 						Kill();
-						shuoming_lab.Text="正在更新文件，请等待...";
+						OnFormThread(delegate{shuoming_lab.Text="正在更新文件，请等待...";});
                         FileInfo fi=new FileInfo(Application.StartupPath+"\\"+filename);
 						fi.CopyTo(Application.StartupPath+"\\"+filename+".exe",true);
 						fi.Delete();
 						GengXinBanBenHao();
 						
-						shuoming_lab.Text="更新完成，即将重新启动主程序！";
+						OnFormThread(delegate{shuoming_lab.Text="更新完成，即将重新启动主程序！";});
 						System.Diagnostics.Process.Start(Application.StartupPath+"\\"+filename+".exe");
-						this.Close();
+						OnFormThread(this.Close);
 				}
 				else
 				{
-                    timer1.Stop();
-                    shuoming_lab.Text=" 软件已是最新版，无需升级！";
+                    OnFormThread(timer1.Stop);
+                    OnFormThread(delegate{shuoming_lab.Text=" 软件已是最新版，无需升级！";});
 				}
 
 			}
 			catch(Exception e)
 			{
 				MessageBox.Show("更新失败，错误详细信息如下："+e.Message);
-				this.Close();
+				OnFormThread(this.Close);
+			}
+		}
+		// Hands action to the thread that owns the form, without waiting, while the form is open; once it is closed, runs it here.
+		private void OnFormThread(MethodInvoker action)
+		{
+			if(IsHandleCreated && !IsDisposed)
+			{
+				BeginInvoke(action);
+			}
+			else
+			{
+				action();
 			}
 		}
 		public String GetUriVersion()
@@ -223,7 +235,7 @@ namespace PelroTec
 				throw new InvalidDataException("更新文件名无效："+filename);
 			}
 			version=xmldoc.DocumentElement.ChildNodes[2].InnerText;
-			return version.Replace(".","");
+			return version;
 		}
 		public void DownloadFile(string URL, string filename, ProgressBar prog,Label label1)
 		{
@@ -233,9 +245,9 @@ namespace PelroTec
                 HttpWebRequest Myrq=(HttpWebRequest)HttpWebRequest.Create(URL);
                 HttpWebResponse myrp=(HttpWebResponse)Myrq.GetResponse(); 
                 long totalBytes=myrp.ContentLength;
-                if (prog!=null)
+                if (prog!=null && totalBytes>=0)
                 {
-                    prog.Maximum=(int)totalBytes; 
+                    OnFormThread(delegate{prog.Maximum=(int)totalBytes;});
                 }
                 Stream st = myrp.GetResponseStream(); 
                 Stream so=new FileStream(filename,FileMode.Create);
@@ -247,16 +259,19 @@ namespace PelroTec
                     totalDownloadedByte = osize + totalDownloadedByte;
                     System.Windows.Forms.Application.DoEvents();
                     so.Write(by,0,osize); 
-                    if (prog!=null)
+                    if (prog!=null && totalBytes>=0)
                     {
-                        prog.Value=(int)totalDownloadedByte;
+                        OnFormThread(delegate{prog.Value=(int)totalDownloadedByte;});
                     }
                     osize = st.Read(by, 0, (int)by.Length);
-                    percent=(float)totalDownloadedByte/(float)totalBytes*100;
-                    label1.Text="当前更新进度："+percent.ToString()+"%";
+                    if (totalBytes>=0)
+                    {
+                        percent=(float)totalDownloadedByte/(float)totalBytes*100;
+                        OnFormThread(delegate{label1.Text="当前更新进度："+percent.ToString()+"%";});
+                    }
                     System.Windows.Forms.Application.DoEvents();
                 }
-                timer1.Stop();
+                OnFormThread(timer1.Stop);
                 MessageBox.Show("更新文件下载完成！");
                 so.Close(); 
                 st.Close();
@@ -319,6 +334,7 @@ namespace PelroTec
                 if(thisproc.ProcessName== this.filename)
                 {     
                     thisproc.Kill();
+                    thisproc.WaitForExit();
                 
                 }
 

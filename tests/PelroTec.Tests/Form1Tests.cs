@@ -32,28 +32,30 @@ namespace PelroTec.Tests
 			return path;
 		}
 
-		// Serves body once on a free loopback port after delay milliseconds.
-		private static string Serve(int delay,byte[] body)
+		// Serves body once over HTTP/1.0 on a free loopback port after delay milliseconds, with no length when length is false.
+		private static string Serve(int delay,byte[] body,bool length)
 		{
-			TcpListener probe=new TcpListener(IPAddress.Loopback,0);
-			probe.Start();
-			string url="http://localhost:"+((IPEndPoint)probe.LocalEndpoint).Port+"/";
-			probe.Stop();
-			HttpListener listener=new HttpListener();
-			listener.Prefixes.Add(url);
+			TcpListener listener=new TcpListener(IPAddress.Loopback,0);
 			listener.Start();
 			Thread thread=new Thread(()=>
 			{
-				HttpListenerContext context=listener.GetContext();
-				Thread.Sleep(delay);
-				context.Response.ContentLength64=body.Length;
-				context.Response.OutputStream.Write(body,0,body.Length);
-				context.Response.Close();
+				using(TcpClient client=listener.AcceptTcpClient())
+				{
+					NetworkStream stream=client.GetStream();
+					StreamReader request=new StreamReader(stream);
+					while(request.ReadLine().Length>0)
+					{
+					}
+					Thread.Sleep(delay);
+					byte[] head=Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n"+(length?"Content-Length: "+body.Length+"\r\n":"")+"\r\n");
+					stream.Write(head,0,head.Length);
+					stream.Write(body,0,body.Length);
+				}
 				listener.Stop();
 			});
 			thread.IsBackground=true;
 			thread.Start();
-			return url;
+			return "http://localhost:"+((IPEndPoint)listener.LocalEndpoint).Port+"/";
 		}
 
 		private static T Find<T>(Form form,string name) where T:Control
@@ -71,17 +73,14 @@ namespace PelroTec.Tests
 			Assert.True(done());
 		}
 
-		// The worker sets the text before it lays the label out: let it finish before the form goes.
 		private static void WaitForUpToDate(Form1 form)
 		{
 			WaitFor(()=>Find<Label>(form,"shuoming_lab").Text.Trim()=="软件已是最新版，无需升级！");
-			Stopwatch watch=Stopwatch.StartNew();
-			WaitFor(()=>watch.ElapsedMilliseconds>=500);
 		}
 
-		private static Form1 ShowChecking(string versionAddress)
+		private static Form1 ShowChecking(string versionAddress,string installed="1.0.0")
 		{
-			File.WriteAllText("Updata.xml",Xml(versionAddress,"MainApp","1.0.0"));
+			File.WriteAllText("Updata.xml",Xml(versionAddress,"MainApp",installed));
 			Form1 form=new Form1();
 			form.Show();
 			return form;
@@ -90,10 +89,20 @@ namespace PelroTec.Tests
 		[Fact]
 		public void StartReadsUpdataXmlAndSaysUpToDate()
 		{
-			using(Form1 form=ShowChecking(VersionFile("MainApp","1.0.0")))
+			File.WriteAllText("Updata.xml",Xml(VersionFile("MainApp","1.0.0"),"MainApp","1.0.0"));
+			Thread ui=Thread.CurrentThread;
+			bool offThread=false;
+			using(Form1 form=new Form1())
 			{
+				Find<Label>(form,"shuoming_lab").TextChanged+=(sender,e)=>offThread|=Thread.CurrentThread!=ui;
+				form.Show();
 				WaitForUpToDate(form);
 				Assert.Equal("在线更新",form.Text);
+			}
+			Assert.False(offThread);
+			using(Form1 form=ShowChecking(VersionFile("MainApp","1.0.10"),"1.1.0"))
+			{
+				WaitForUpToDate(form);
 			}
 		}
 
@@ -118,10 +127,13 @@ namespace PelroTec.Tests
 				ProgressBar bar=Find<ProgressBar>(form,"jindu_pb");
 				Label label=Find<Label>(form,"shuoming_lab");
 				closer.Start();
-				form.DownloadFile(Serve(0,data),file,bar,label);
+				form.DownloadFile(Serve(0,data,true),file,bar,label);
 				Assert.Equal(data,File.ReadAllBytes(file));
 				Assert.Equal(data.Length,bar.Value);
 				Assert.Equal("当前更新进度：100%",label.Text);
+				closer.Start();
+				form.DownloadFile(Serve(0,data,false),file+"2",bar,label);
+				Assert.Equal(data,File.ReadAllBytes(file+"2"));
 			}
 		}
 
@@ -138,7 +150,7 @@ namespace PelroTec.Tests
 				form.filename=name;
 				form.version="1.0.1";
 				form.Kill();
-				Assert.True(main.WaitForExit(5000));
+				Assert.True(main.HasExited);
 				form.GengXinBanBenHao();
 			}
 			XmlDocument doc=new XmlDocument();
@@ -149,7 +161,7 @@ namespace PelroTec.Tests
 		[Fact]
 		public void TimeLabelMovesWhileTheServerHoldsItsAnswer()
 		{
-			string url=Serve(2200,Encoding.UTF8.GetBytes(Xml("x","MainApp","1.0.0")));
+			string url=Serve(2200,Encoding.UTF8.GetBytes(Xml("x","MainApp","1.0.0")),true);
 			using(Form1 form=ShowChecking(url))
 			{
 				WaitFor(()=>Find<Label>(form,"time_lab").Text!="00:00:00");
@@ -176,7 +188,7 @@ namespace PelroTec.Tests
 				VersionFile("","1.0.1");
 				Assert.Throws<InvalidDataException>(()=>form.GetUriVersion());
 				VersionFile("MainApp","1.0.1");
-				Assert.Equal("101",form.GetUriVersion());
+				Assert.Equal("1.0.1",form.GetUriVersion());
 			}
 		}
 	}
