@@ -253,7 +253,7 @@ namespace PelroTec
                 Stream so=new FileStream(filename,FileMode.Create);
                 long totalDownloadedByte=0;
                 byte[] by= new byte[1024];
-                int osize = st.Read(by, 0, (int)by.Length);
+                int osize = st.Read(by, 0, by.Length);
                 while (osize > 0) 
                 {
                     totalDownloadedByte = osize + totalDownloadedByte;
@@ -263,10 +263,10 @@ namespace PelroTec
                     {
                         OnFormThread(delegate{prog.Value=(int)totalDownloadedByte;});
                     }
-                    osize = st.Read(by, 0, (int)by.Length);
+                    osize = st.Read(by, 0, by.Length);
                     if (totalBytes>=0)
                     {
-                        percent=(float)totalDownloadedByte/(float)totalBytes*100;
+                        percent=(float)totalDownloadedByte/totalBytes*100;
                         OnFormThread(delegate{label1.Text="当前更新进度："+percent.ToString()+"%";});
                     }
                     System.Windows.Forms.Application.DoEvents();
