@@ -163,8 +163,7 @@ namespace PelroTec
 			oldversion=xmldoc.DocumentElement.ChildNodes[2].InnerText;
 			
 			Control .CheckForIllegalCrossThreadCalls=false;
-			System.Threading.ThreadStart tsData =new System.Threading.ThreadStart(this.UpData);
-			System.Threading.Thread thData=new System.Threading.Thread(tsData);
+			System.Threading.Thread thData=new System.Threading.Thread(this.UpData);
 			thData.Start();
 		}
 		public void UpData()
