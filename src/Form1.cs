@@ -236,7 +236,7 @@ namespace PelroTec
 			version=xmldoc.DocumentElement.ChildNodes[2].InnerText;
 			return version;
 		}
-		public void DownloadFile(string URL, string filename, ProgressBar prog,Label label1)
+		public void DownloadFile(string URL, string filename, ProgressBar prog,Label label)
 		{
             float percent=0;
             try
@@ -266,7 +266,7 @@ namespace PelroTec
                     if (totalBytes>=0)
                     {
                         percent=(float)totalDownloadedByte/totalBytes*100;
-                        OnFormThread(delegate{label1.Text="当前更新进度："+percent.ToString()+"%";});
+                        OnFormThread(delegate{label.Text="当前更新进度："+percent.ToString()+"%";});
                     }
                     System.Windows.Forms.Application.DoEvents();
                 }
