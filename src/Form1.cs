@@ -327,8 +327,8 @@ namespace PelroTec
         }
         public void Kill()
         {
-            System.Diagnostics.Process[] myit= System.Diagnostics.Process.GetProcesses();   
-            foreach(System.Diagnostics.Process thisproc in myit)
+            System.Diagnostics.Process[] processes= System.Diagnostics.Process.GetProcesses();   
+            foreach(System.Diagnostics.Process thisproc in processes)
             {
                 if(thisproc.ProcessName== this.filename)
                 {     
