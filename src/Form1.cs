@@ -288,10 +288,10 @@ namespace PelroTec
             DateTime newtime=System.DateTime.Now;
             TimeSpan ts=newtime-oldtime;
             int hour=ts.Hours;
-            int miuter=ts.Minutes;
+            int minute=ts.Minutes;
             int second=ts.Seconds;
             string strhour="";
-            string strmiuter="";
+            string strminute="";
             string strsecond="";
             if(hour.ToString().Length==1)
             {
@@ -301,13 +301,13 @@ namespace PelroTec
             {
                 strhour=hour.ToString();
             }
-            if(miuter.ToString().Length==1)
+            if(minute.ToString().Length==1)
             {
-                strmiuter="0"+miuter.ToString();
+                strminute="0"+minute.ToString();
             }
             else
             {
-                strmiuter=miuter.ToString();
+                strminute=minute.ToString();
             }
             if(second.ToString().Length==1)
             {
@@ -317,7 +317,7 @@ namespace PelroTec
             {
                 strsecond=second.ToString();
             }
-            time_lab.Text=strhour+":"+strmiuter+":"+strsecond;
+            time_lab.Text=strhour+":"+strminute+":"+strsecond;
 
         }
 
