@@ -15,7 +15,7 @@ namespace PelroTec
 		public String filename="";
 		public String version="";
 		public String xmluri="";
-		public String xmlfame="";
+		public String xmlname="";
 		public String oldversion="";
 		private System.Windows.Forms.Button guanbi_btn;
 		private System.Windows.Forms.Label shuoming_lab;
@@ -159,7 +159,7 @@ namespace PelroTec
 			XmlDocument xmldoc=new XmlDocument();
 			xmldoc.Load("Updata.xml");
 			xmluri=xmldoc.DocumentElement.ChildNodes[0].InnerText;
-			xmlfame=xmldoc.DocumentElement.ChildNodes[1].InnerText;
+			xmlname=xmldoc.DocumentElement.ChildNodes[1].InnerText;
 			oldversion=xmldoc.DocumentElement.ChildNodes[2].InnerText;
 			
 			Control .CheckForIllegalCrossThreadCalls=false;
