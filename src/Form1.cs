@@ -288,10 +288,10 @@ namespace PelroTec
             DateTime newtime=System.DateTime.Now;
             TimeSpan ts=newtime-oldtime;
             int hour=ts.Hours;
-            int minute=ts.Minutes;
+            int miuter=ts.Minutes;
             int second=ts.Seconds;
             string strhour="";
-            string strminute="";
+            string strmiuter="";
             string strsecond="";
             if(hour.ToString().Length==1)
             {
@@ -301,13 +301,13 @@ namespace PelroTec
             {
                 strhour=hour.ToString();
             }
-            if(minute.ToString().Length==1)
+            if(miuter.ToString().Length==1)
             {
-                strminute="0"+minute.ToString();
+                strmiuter="0"+miuter.ToString();
             }
             else
             {
-                strminute=minute.ToString();
+                strmiuter=miuter.ToString();
             }
             if(second.ToString().Length==1)
             {
@@ -317,7 +317,7 @@ namespace PelroTec
             {
                 strsecond=second.ToString();
             }
-            time_lab.Text=strhour+":"+strminute+":"+strsecond;
+            time_lab.Text=strhour+":"+strmiuter+":"+strsecond;
 
         }
 
